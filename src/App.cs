@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using ObvaVia.Core;
+using ObvaVia.UI;
 using ObvaVia.ViewModels;
 
 namespace ObvaVia;

@@ -55,7 +55,7 @@ internal static class Demo
 			Id: "changelog-demo",
 			Kind: "update",
 			Date: "2026-11-11",
-			By: new Dictionary<string, NoticeText>
+			Text: new Dictionary<string, NoticeText>
 			{
 				["en"] = new(
 					"PATCH NOTES",
