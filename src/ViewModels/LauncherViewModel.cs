@@ -450,10 +450,9 @@ internal sealed class LauncherViewModel : INotifyPropertyChanged
             return "—";
         }
 
-        // The "hh" format wraps at 24 hours, so a span of 25 hours shows as "01:00:00". A null,
-        // zero or negative span shows as a dash, and the maintenance label and the download ETA
-        // share this rule.
-        return span.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
+        // Hours count past 24, so a span of 25 hours shows as "25:00:00". A null, zero or negative
+        // span shows as a dash, and the maintenance label and the download ETA share this rule.
+        return string.Format(CultureInfo.InvariantCulture, @"{0:00}:{1:mm\:ss}", (int)span.TotalHours, span);
     }
 
     private void Raise(string? name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
