@@ -42,11 +42,12 @@ internal sealed class LauncherEngine
         _startLauncher = startLauncher;
         _endpoints = Endpoints.From(ctx.Settings);
         var http = new HttpClient();
-        _root = new HttpSource(http, _endpoints.Root, backoff);
-        _client = new HttpSource(http, ctx.Settings.ClientUrl, backoff);
-        _patch = new HttpSource(http, ctx.Settings.PatchUrl, backoff);
+        HttpSource Source(string baseUrl) => new(http, baseUrl, backoff, HttpSource.TwinZone);
+        _root = Source(_endpoints.Root);
+        _client = Source(ctx.Settings.ClientUrl);
+        _patch = Source(ctx.Settings.PatchUrl);
         var cut = ctx.Settings.ChangelogUrl.LastIndexOf('/') + 1;
-        _changelog = new HttpSource(http, ctx.Settings.ChangelogUrl[..cut], backoff);
+        _changelog = Source(ctx.Settings.ChangelogUrl[..cut]);
         _changelogFile = ctx.Settings.ChangelogUrl[cut..];
         _log = new EventLog(ctx.ExeDir);
     }
