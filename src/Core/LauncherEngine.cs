@@ -15,8 +15,6 @@ namespace ObvaVia.Core;
 /// </summary>
 internal sealed class LauncherEngine
 {
-    private const string CheckingPhase = "Checking files";
-
     private readonly LaunchContext _ctx;
     private readonly LauncherViewModel _vm;
     private readonly Action<string> _startLauncher;
@@ -161,7 +159,7 @@ internal sealed class LauncherEngine
         var install = new Reporter<InstallProgress>(_ui, p =>
         {
             var rate = clock.Elapsed.TotalSeconds > 0 ? (long)(p.Done / clock.Elapsed.TotalSeconds) : 0;
-            _vm.Update(new Snapshot(p.Phase == CheckingPhase ? Stage.Checking : Stage.Downloading)
+            _vm.Update(new Snapshot(p.Phase == InstallEngine.CheckingPhase ? Stage.Checking : Stage.Downloading)
             {
                 Action = PrimaryAction.DownloadFull,
                 Progress = p.Total > 0 ? (double)p.Done / p.Total : 0,

@@ -12,6 +12,8 @@ internal sealed class InstallEngine
     /// once a run finishes.
     /// </summary>
     public const string ResumeFileName = ".zalrono-install";
+    /// <summary>The phase reported while existing files are checked, before any download.</summary>
+    public const string CheckingPhase = "Checking files";
     private const int Downloads = 8;
     private const int Checkers = 4;
 
@@ -67,7 +69,7 @@ internal sealed class InstallEngine
         {
             List<Chunk> missing = CheckFile(f, finished, token);
             lock (queue) queue.AddRange(missing);
-            Report("Checking files");
+            Report(CheckingPhase);
             return ValueTask.CompletedTask;
         });
 
