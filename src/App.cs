@@ -96,6 +96,7 @@ public partial class App : Application
                 // Exit code 3 marks a failed preview dump, separate from the exit code 1 used for
                 // startup failures.
                 Shutdown(3); // preview dump failed — exit on the first error
+                args.Handled = true;
             }
             else
             {

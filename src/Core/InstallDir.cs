@@ -31,13 +31,13 @@ internal static class InstallDir
 
     /// <summary>
     /// The launcher sits in the client folder in this layout, so its own location is the client dir.
-    /// Fall back to the configured GameDir when run elsewhere.
+    /// Fall back to the configured GameDir when run elsewhere, and to DefaultPath when none is set.
     /// </summary>
     public static string Detect(string exeDir, string clientExecutable = "ZalroNo.exe")
     {
         if (File.Exists(Path.Combine(exeDir, clientExecutable))) return exeDir;
         // Reached when the client executable is not beside the launcher.
-        return LauncherIni.Load(exeDir).GameDir;
+        return LauncherIni.Load(exeDir).GameDir ?? DefaultPath;
     }
 
     public static long FreeBytes(string path)

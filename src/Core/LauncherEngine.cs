@@ -27,7 +27,7 @@ internal sealed class LauncherEngine
     private readonly EventLog _log;
     // Progress arrives on worker threads; it is handed to the thread that made the engine, in order.
     private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
-    private string? _gameDir;
+    private string _gameDir;
     // What Retry runs again: the check or the action that failed last.
     private (string Name, Func<Task> Work)? _failed;
 
@@ -48,6 +48,7 @@ internal sealed class LauncherEngine
         _changelog = Source(ctx.Settings.ChangelogUrl[..cut]);
         _changelogFile = ctx.Settings.ChangelogUrl[cut..];
         _log = new EventLog(ctx.ExeDir);
+        _gameDir = InstallDir.Detect(ctx.ExeDir, ctx.Settings.ClientExecutable);
     }
 
     /// <summary>Raised when the game has started, so the window closes or hides in the tray.</summary>
@@ -116,20 +117,21 @@ internal sealed class LauncherEngine
             : LauncherUpdate.Compare(typeof(LauncherEngine).Assembly.GetName().Version!, launcher);
 
         _gameDir = InstallDir.Detect(_ctx.ExeDir, _ctx.Settings.ClientExecutable);
-        _vm.SetGameDir(_gameDir ?? string.Empty);
+        // The settings page offers to open the folder only once it exists.
+        _vm.SetGameDir(Directory.Exists(_gameDir) ? _gameDir : string.Empty);
         _vm.SetClientVersion((await _client.GetTextAsync("latest.txt", ct)).Trim());
 
-        var flow = _gameDir is null ? null : Flow(_gameDir);
-        var present = flow?.ClientPresent(_ctx.Settings.ClientExecutable) == true;
+        var flow = Flow(_gameDir);
+        var present = flow.ClientPresent(_ctx.Settings.ClientExecutable);
         var now = DateTime.UtcNow;
         var inputs = new FlowInputs(
             outdated,
             belowMin,
             present,
-            _gameDir is null ? 0 : LauncherState.Load(_gameDir).LastPatchIndex,
-            present ? await flow!.RemotePatchIndexAsync(ct) : 0,
+            LauncherState.Load(_gameDir).LastPatchIndex,
+            present ? await flow.RemotePatchIndexAsync(ct) : 0,
             feed.InMaintenance(now),
-            _gameDir is not null && File.Exists(Path.Combine(_gameDir, InstallEngine.ResumeFileName)));
+            File.Exists(Path.Combine(_gameDir, InstallEngine.ResumeFileName)));
         _vm.Update(new Snapshot(Stage.Idle)
         {
             Action = LauncherFlow.Decide(inputs),
@@ -148,13 +150,6 @@ internal sealed class LauncherEngine
     private async Task SyncAsync()
     {
         _vm.Update(new Snapshot(Stage.Loading));
-        if (_gameDir is null)
-        {
-            _gameDir = InstallDir.DefaultPath;
-            _ctx.Ini.GameDir = _gameDir;
-            _ctx.Ini.Save(_ctx.ExeDir);
-            _vm.SetGameDir(_gameDir);
-        }
         var clock = Stopwatch.StartNew();
         var install = new Reporter<InstallProgress>(_ui, p =>
         {
@@ -174,13 +169,13 @@ internal sealed class LauncherEngine
 
     private async Task PatchAsync(Func<LauncherFlow, Task> patch)
     {
-        await patch(Flow(_gameDir ?? throw new InvalidOperationException("No game folder is set.")));
+        await patch(Flow(_gameDir));
         await CheckCoreAsync(verified: false);
     }
 
     private Task Play()
     {
-        var result = GameLauncher.Play(_ctx.Settings, _gameDir ?? _ctx.ExeDir);
+        var result = GameLauncher.Play(_ctx.Settings, _gameDir);
         if (!result.Started) throw new InvalidOperationException(result.Message);
         GameStarted?.Invoke();
         return Task.CompletedTask;

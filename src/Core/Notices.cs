@@ -149,11 +149,15 @@ internal sealed class Notices
 
     /// <summary>True while the clock sits inside a scheduled window (gates Play).</summary>
     public bool InMaintenance(DateTime utcNow) =>
-        Maintenance is { } m && utcNow >= m.StartUtc.ToUniversalTime() && utcNow < m.EndUtc.ToUniversalTime();
+        Maintenance is { } m && utcNow >= Utc(m.StartUtc) && utcNow < Utc(m.EndUtc);
 
     /// <summary>How long until the window closes, or null outside one.</summary>
     public TimeSpan? MaintenanceLeft(DateTime utcNow) =>
-        InMaintenance(utcNow) ? Maintenance!.EndUtc.ToUniversalTime() - utcNow : null;
+        InMaintenance(utcNow) ? Utc(Maintenance!.EndUtc) - utcNow : null;
+
+    /// <summary>The feed's times are UTC, so one without a marker or offset is taken as UTC, not local.</summary>
+    private static DateTime Utc(DateTime time) =>
+        time.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(time, DateTimeKind.Utc) : time.ToUniversalTime();
 
     /// <summary>The wire DTO — kept off the domain type so Notices stays a clean record set.</summary>
     private sealed record Dto(

@@ -49,6 +49,9 @@ internal sealed class TrayChrome : IDisposable
     private static extern IntPtr ExtractIcon(IntPtr hInst, string exeFileName, int iconIndex);
 
     [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr hIcon);
+
+    [DllImport("user32.dll")]
     private static extern IntPtr CreatePopupMenu();
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -90,6 +93,7 @@ internal sealed class TrayChrome : IDisposable
             // would leave no way to restore it.
             if (!AddIcon())
             {
+                DestroyIcon(_data.hIcon);
                 this.window.WindowState = WindowState.Minimized;
                 return;
             }
@@ -111,6 +115,7 @@ internal sealed class TrayChrome : IDisposable
         if (_visible)
         {
             Shell_NotifyIcon(NimDelete, ref _data);
+            DestroyIcon(_data.hIcon);
             _visible = false;
         }
         this.window.Show();
@@ -120,7 +125,7 @@ internal sealed class TrayChrome : IDisposable
 
     /// <summary>
     /// Builds the icon record once per show. The same uID and hWnd must be passed again to modify
-    /// or delete this icon.
+    /// or delete this icon, and the extracted icon is destroyed when the icon is removed.
     /// </summary>
     private bool AddIcon()
     {
@@ -216,6 +221,7 @@ internal sealed class TrayChrome : IDisposable
         if (_visible)
         {
             Shell_NotifyIcon(NimDelete, ref _data);
+            DestroyIcon(_data.hIcon);
             _visible = false;
         }
         _source?.RemoveHook(Hook);

@@ -14,6 +14,7 @@ public class CoreTests
     public void IniAndStateReloadWhatWasSavedAndFallBackToDefaults()
     {
         Assert.Equal(("en", true, true, (string?)null), Read(LauncherIni.Load(_dir)));
+        Assert.Equal(InstallDir.DefaultPath, InstallDir.Detect(_dir));
         new LauncherIni { Language = "fil", Motion = false, CloseOnPlay = false, GameDir = "D:\\Games\\ZalroNo" }.Save(_dir);
         Assert.Equal(("fil", false, false, "D:\\Games\\ZalroNo"), Read(LauncherIni.Load(_dir)));
 

@@ -45,6 +45,21 @@ public class NewsTests
         Assert.False(feed.InMaintenance(start.AddHours(2)));
         Assert.Null(feed.MaintenanceLeft(start.AddHours(2)));
 
+        // Times with no marker are UTC as their names say, even on a machine in Manila.
+        var tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Manila");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var unmarked = Notices.Parse("""{"schema":"zalrono-launcher-notices","version":1,"maintenance":{"start_utc":"2026-12-01T10:00:00","end_utc":"2026-12-01T12:00:00"}}""");
+            Assert.Equal(TimeSpan.FromHours(2), unmarked.MaintenanceLeft(start));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
+
         var fresh = new Notice("changelog-new", "update", "", [], new NoticeAppearance("#fff"));
         var merged = feed.WithChangelog([fresh]);
         Assert.Equal(["changelog-new", "event"], merged.Items.Select(n => n.Id));
