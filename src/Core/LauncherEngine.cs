@@ -121,7 +121,7 @@ internal sealed class LauncherEngine
         _vm.SetGameDir(Directory.Exists(_gameDir) ? _gameDir : string.Empty);
         _vm.SetClientVersion((await _client.GetTextAsync("latest.txt", ct)).Trim());
 
-        var flow = Flow(_gameDir);
+        var flow = Flow();
         var present = flow.ClientPresent(_ctx.Settings.ClientExecutable);
         var now = DateTime.UtcNow;
         var inputs = new FlowInputs(
@@ -163,13 +163,13 @@ internal sealed class LauncherEngine
                 Detail = p.Phase,
             });
         });
-        await Flow(_gameDir).SyncClientAsync(install, Patching(), CancellationToken.None);
+        await Flow().SyncClientAsync(install, Patching(), CancellationToken.None);
         await CheckCoreAsync(verified: true);
     }
 
     private async Task PatchAsync(Func<LauncherFlow, Task> patch)
     {
-        await patch(Flow(_gameDir));
+        await patch(Flow());
         await CheckCoreAsync(verified: false);
     }
 
@@ -188,7 +188,7 @@ internal sealed class LauncherEngine
         await LauncherUpdate.ApplyAsync(_root, launcher, _ctx.ExePath, _startLauncher, CancellationToken.None);
     }
 
-    private LauncherFlow Flow(string gameDir) => new(_client, _patch, gameDir, _ctx.ExePath, _ctx.Settings.PatchUrl);
+    private LauncherFlow Flow() => new(_client, _patch, _gameDir, _ctx.ExePath, _ctx.Settings.PatchUrl);
 
     private Reporter<PatchProgress> Patching() => new(_ui, p => _vm.Update(new Snapshot(Stage.Patching)
     {
