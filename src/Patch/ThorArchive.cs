@@ -28,7 +28,7 @@ internal sealed class ThorArchive
         var bytes = File.ReadAllBytes(path);
         using var ms = new MemoryStream(bytes, writable: false);
         using var reader = new BinaryReader(ms, ArchiveEncoding, leaveOpen: true);
-        if (!string.Equals(ArchiveEncoding.GetString(reader.ReadBytes(24)), Magic, StringComparison.Ordinal))
+        if (!string.Equals(ArchiveEncoding.GetString(reader.ReadBytes(Magic.Length)), Magic, StringComparison.Ordinal))
             throw new InvalidOperationException("Invalid THOR archive magic.");
         var useGrf = reader.ReadByte() == 1;
         var count = reader.ReadUInt32();
@@ -57,9 +57,9 @@ internal sealed class ThorArchive
                 var type = tr.ReadByte();
                 if ((type & 1) == 1) { entries[name] = new ThorEntry(name, 0, 0, 0, true); continue; }
                 var offset = tr.ReadUInt32();
-                var size = tr.ReadInt32();
                 var compressed = tr.ReadInt32();
-                entries[name] = new ThorEntry(name, compressed, size, offset, false);
+                var size = tr.ReadInt32();
+                entries[name] = new ThorEntry(name, size, compressed, offset, false);
             }
         }
         else throw new InvalidOperationException($"Unsupported THOR archive mode: {mode}");
