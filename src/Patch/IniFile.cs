@@ -29,7 +29,7 @@ internal sealed class IniFile
             var value = line[(split + 1)..].Trim();
             // One layer of surrounding single or double quotes is removed. For example, "a b"
             // becomes a b.
-            value = value.Trim().Trim('\'', '"');
+            value = value.Trim('\'', '"');
             // Keys that appear before any section header go into the empty-named section. A
             // repeated key keeps its last value.
             if (!ini._sections.ContainsKey(currentSection))

@@ -178,9 +178,8 @@ internal sealed class HttpSource : IFileFetcher
             bool transient = status >= 500;
             if (!transient)
             {
-                System.Net.HttpStatusCode specific = response.StatusCode;
-                transient = specific == System.Net.HttpStatusCode.RequestTimeout ||
-                    specific == System.Net.HttpStatusCode.TooManyRequests;
+                transient = response.StatusCode == HttpStatusCode.RequestTimeout ||
+                    response.StatusCode == HttpStatusCode.TooManyRequests;
             }
             if (!transient)
                 throw new PermanentFailure(response.StatusCode);

@@ -153,7 +153,7 @@ internal sealed class LauncherViewModel : INotifyPropertyChanged
     /// Resting on Play always reports 100 % — an up-to-date install is,
     /// definitionally, finished downloading.</summary>
     public double ProgressPercent =>
-        IdleWith(PrimaryAction.Play) ? 100 : System.Math.Clamp(_snapshot.Progress * 100.0, 0, 100);
+        IdleWith(PrimaryAction.Play) ? 100 : Math.Clamp(_snapshot.Progress * 100.0, 0, 100);
 
     /// <summary>
     /// The invariant culture keeps the decimal point as "." whatever the selected language or

@@ -1,5 +1,3 @@
-using System.Windows.Controls;
-
 using ObvaVia.Core;
 
 namespace ObvaVia.ViewModels;

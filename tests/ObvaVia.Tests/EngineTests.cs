@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObvaVia.Tests;
 
-/// <summary>One test a job, through LauncherEngine and LauncherViewModel against the sample bucket.</summary>
+/// <summary>One test for each thing a player does, through LauncherEngine and LauncherViewModel against the sample bucket.</summary>
 public class EngineTests
 {
     [Fact]
